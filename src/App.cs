@@ -32,8 +32,9 @@ public static class App
             return app.Run();
         }
 
-        // Made before the splash, so that it, and not the splash, is the application's main window.
+        // The main window, not the splash, is the one whose closing ends the program.
         var main = new MainWindow(settings);
+        app.MainWindow = main;
         if (args is ["--screenshots", var folder])
         {
             Screenshots.Take(main, folder, code => app.Shutdown(code));

@@ -56,7 +56,7 @@ public sealed class SessionTests : IDisposable
     public async Task Making_the_video_writes_an_mp4_that_a_later_one_does_not_overwrite()
     {
         var session = Session.Begin(_output);
-        Ffmpeg("-f lavfi -i testsrc=size=64x48:rate=1 -frames:v 4 " + SnailCam.Ffmpeg.Quote(Path.Combine(session.PhotosDir, "%06d.jpg")));
+        RunFfmpeg("-f lavfi -i testsrc=size=64x48:rate=1 -frames:v 4 " + Ffmpeg.Quote(Path.Combine(session.PhotosDir, "%06d.jpg")));
         foreach (var photo in Directory.GetFiles(session.PhotosDir).Order().ToList())
         {
             var jpeg = File.ReadAllBytes(photo);
@@ -91,9 +91,9 @@ public sealed class SessionTests : IDisposable
         return dir;
     }
 
-    private static void Ffmpeg(string args)
+    private static void RunFfmpeg(string args)
     {
-        using var p = Process.Start(SnailCam.Ffmpeg.Exe!, "-hide_banner -loglevel error " + args);
+        using var p = Process.Start(Ffmpeg.Exe!, "-hide_banner -loglevel error " + args);
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
     }

@@ -5,12 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using Brushes = System.Windows.Media.Brushes;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using Clipboard = System.Windows.Clipboard;
-using Grid = System.Windows.Controls.Grid;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace SnailCam;
 
@@ -409,17 +403,17 @@ public static class TipsWindow
             var (feed, seconds, video) = rows[i];
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(36) });
             // Row 0 holds the headers, so data row i goes into grid row i + 1.
-            int RowIndex = i + 1;
+            int row = i + 1;
 
             // Shade every other row so the eye can follow across; the band reaches
             // 8 past the grid on each side.
-            var shade = new System.Windows.Controls.Border
+            var shade = new Border
             {
-                Background = i % 2 == 0 ? B("Panel") : System.Windows.Media.Brushes.Transparent,
+                Background = i % 2 == 0 ? B("Panel") : Brushes.Transparent,
                 CornerRadius = new CornerRadius(4),
                 Margin = new Thickness(-8, 1, -8, 1)
             };
-            Grid.SetRow(shade, RowIndex);
+            Grid.SetRow(shade, row);
             Grid.SetColumnSpan(shade, 4);
             grid.Children.Add(shade);
 
@@ -432,7 +426,7 @@ public static class TipsWindow
                     FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                Grid.SetRow(t, RowIndex);
+                Grid.SetRow(t, row);
                 Grid.SetColumn(t, col);
                 grid.Children.Add(t);
             }
@@ -460,7 +454,7 @@ public static class TipsWindow
                 // row is used.
                 useButton.Content = "✓ SET";
             };
-            Grid.SetRow(useButton, RowIndex);
+            Grid.SetRow(useButton, row);
             Grid.SetColumn(useButton, 3);
             grid.Children.Add(useButton);
         }

@@ -145,13 +145,12 @@ public sealed class SplashWindow : Window
         body.Children.Add(words);
         body.Children.Add(joke);
 
-        var border = new Border
+        return new Border
         {
             Width = CardWidth, Height = CardHeight, Background = (Brush)res["WindowBg"],
             BorderBrush = (Brush)res["Line"], BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
             Child = new Border { CornerRadius = new CornerRadius(10), ClipToBounds = true, Child = body }
         };
-        return border;
     }
 
     /// <summary>The snail itself: lavender foot and eye stalks, coral spiral shell and a glowing camera lens.</summary>
@@ -183,17 +182,17 @@ public sealed class SplashWindow : Window
             Canvas.SetLeft(pupil, tx - 0.5); Canvas.SetTop(pupil, ty - 2); snail.Children.Add(pupil);
         }
         // shell
-        var body = new RadialGradientBrush
+        var shellFill = new RadialGradientBrush
         {
             GradientOrigin = new Point(0.35, 0.3), Center = new Point(0.45, 0.4), RadiusX = 0.7, RadiusY = 0.7
         };
-        body.GradientStops.Add(new GradientStop(C("#FFC3A0"), 0));
-        body.GradientStops.Add(new GradientStop(C("#FF8A5C"), 0.55));
-        body.GradientStops.Add(new GradientStop(C("#C9583A"), 1));
+        shellFill.GradientStops.Add(new GradientStop(C("#FFC3A0"), 0));
+        shellFill.GradientStops.Add(new GradientStop(C("#FF8A5C"), 0.55));
+        shellFill.GradientStops.Add(new GradientStop(C("#C9583A"), 1));
         // Centre (23 + 33, 11 + 33) = (56, 44). The spiral and lens use the same centre.
-        var head = new Ellipse { Width = 66, Height = 66, Fill = body, Stroke = new SolidColorBrush(C("#8E3B28")), StrokeThickness = 2 };
-        Canvas.SetLeft(head, 23); Canvas.SetTop(head, 11);
-        snail.Children.Add(head);
+        var shell = new Ellipse { Width = 66, Height = 66, Fill = shellFill, Stroke = new SolidColorBrush(C("#8E3B28")), StrokeThickness = 2 };
+        Canvas.SetLeft(shell, 23); Canvas.SetTop(shell, 11);
+        snail.Children.Add(shell);
         // shell spiral (2.3 turns, outside in)
         var spiral = new PathFigure { IsClosed = false };
         var poly = new PolyLineSegment();

@@ -111,9 +111,9 @@ public static class Screenshots
         {
             look.Stop();
             // Render from the sections down.
-            if (tips.Content is ScrollViewer card)
+            if (tips.Content is ScrollViewer scroller)
             {
-                card.ScrollToVerticalOffset(card.ScrollableHeight * 0.58);
+                scroller.ScrollToVerticalOffset(scroller.ScrollableHeight * 0.58);
             }
             var after = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
             after.Tick += (_, _) =>
